@@ -232,10 +232,9 @@ namespace BunkerVPN.ViewModels
             _durationTimer.Interval = TimeSpan.FromSeconds(1);
             _durationTimer.Tick += (s, e) =>
             {
-                // Wall-clock difference, formatted with hh, which wraps at 24 hours. For example,
-                // 25:00:05 of uptime shows as 01:00:05.
+                // Wall-clock difference with the whole hours, so 25:00:05 of uptime shows as 25:00:05.
                 var diff = DateTime.Now - _connectionStartTime;
-                DurationText = diff.ToString(@"hh\:mm\:ss");
+                DurationText = $"{(int)diff.TotalHours:00}:{diff:mm\\:ss}";
             };
 
             _coreManager.LogReceived += log =>
@@ -334,9 +333,9 @@ namespace BunkerVPN.ViewModels
             }
             catch (Exception ex)
             {
-                // A failure during a silent check leaves the status reading "checking" instead of
+                // A failure during a silent check puts back the current version instead of
                 // showing an error.
-                if (!silent) UpdateCheckStatus = $"Ошибка проверки: {ex.Message}";
+                UpdateCheckStatus = silent ? $"Текущая версия: v{UpdateService.CurrentVersion}" : $"Ошибка проверки: {ex.Message}";
             }
         }
 
@@ -522,9 +521,9 @@ namespace BunkerVPN.ViewModels
                 
                 NotifyServiceStatusChanged();
                 
-                // The URL test runs in the background so the connect call returns without waiting
-                // up to two timeouts.
-                _ = Task.Run(() => RunUrlTestAsync());
+                // The URL test is not awaited, so the connect call returns without waiting up to two
+                // timeouts, and its awaits come back to the UI thread that owns Logs.
+                _ = RunUrlTestAsync();
             }
             else
             {
