@@ -210,7 +210,7 @@ namespace BunkerVPN.Services
 
                 var uri = new Uri(raw);
                 var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
-                string privateKey = System.Web.HttpUtility.UrlDecode(uri.UserInfo);
+                string privateKey = Uri.UnescapeDataString(uri.UserInfo);
                 string publicKey = query["publickey"] ?? query["public_key"] ?? "";
                 string address = query["address"] ?? "172.16.0.2/32";
                 string reserved = query["reserved"] ?? "";
@@ -245,10 +245,12 @@ namespace BunkerVPN.Services
                     int atIdx = raw.IndexOf('@');
                     if (atIdx > 5)
                     {
-                        string userInfoB64 = raw.Substring(5, atIdx - 5);
+                        string userInfoB64 = Uri.UnescapeDataString(raw.Substring(5, atIdx - 5));
                         try
                         {
-                            string decodedUser = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(userInfoB64));
+                            // Links often carry the URL-safe alphabet without padding
+                            string b64 = userInfoB64.Replace('-', '+').Replace('_', '/');
+                            string decodedUser = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '=')));
                             int colonIdx = decodedUser.IndexOf(':');
                             if (colonIdx > 0)
                             {
@@ -344,7 +346,7 @@ namespace BunkerVPN.Services
 
                 var uri = new Uri(raw);
                 var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
-                dict["password"] = uri.UserInfo;
+                dict["password"] = Uri.UnescapeDataString(uri.UserInfo);
 
                 dict["tls"] = new Dictionary<string, object>
                 {
@@ -363,7 +365,7 @@ namespace BunkerVPN.Services
 
                 var uri = new Uri(raw);
                 var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
-                dict["password"] = uri.UserInfo;
+                dict["password"] = Uri.UnescapeDataString(uri.UserInfo);
 
                 dict["tls"] = new Dictionary<string, object>
                 {
@@ -375,7 +377,8 @@ namespace BunkerVPN.Services
                 return dict;
             }
 
-            return new Dictionary<string, object> { { "type", "direct" }, { "tag", "proxy" } };
+            // A direct "proxy" outbound would send all traffic past the tunnel
+            throw new NotSupportedException($"No tunnel is built for this link: {node.Name} ({node.Protocol})");
         }
     }
 }

@@ -37,7 +37,13 @@ namespace BunkerVPN.Services
                 return false;
             }
 
-            string config = ConfigGenerator.GenerateSingBoxConfig(node, settings);
+            string config;
+            try { config = ConfigGenerator.GenerateSingBoxConfig(node, settings); }
+            catch (NotSupportedException ex)
+            {
+                LogReceived?.Invoke("[-] " + ex.Message);
+                return false;
+            }
             string configPath = Path.Combine(Path.GetTempPath(), "bunker_singbox_config.json");
 
             await File.WriteAllTextAsync(configPath, config);
@@ -110,12 +116,13 @@ namespace BunkerVPN.Services
                 {
                     _coreProcess.Kill(true);
                     _coreProcess.WaitForExit(1000);
-                    _coreProcess.Dispose();
                 }
             }
             catch { }
             finally
             {
+                // Also when the core exited by itself, so its handle is released
+                _coreProcess?.Dispose();
                 _coreProcess = null;
             }
         }

@@ -88,7 +88,9 @@ namespace BunkerVPN.Services
                 {
                     try
                     {
-                        byte[] data = Convert.FromBase64String(content);
+                        // Feeds also come in the URL-safe alphabet or without padding
+                        string b64 = string.Concat(content.Where(c => !char.IsWhiteSpace(c))).TrimEnd('=').Replace('-', '+').Replace('_', '/');
+                        byte[] data = Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '='));
                         content = System.Text.Encoding.UTF8.GetString(data);
                     }
                     catch { }

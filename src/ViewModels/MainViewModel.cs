@@ -70,6 +70,7 @@ namespace BunkerVPN.ViewModels
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(StatusText));
                 OnPropertyChanged(nameof(StatusColor));
+                OnPropertyChanged(nameof(ConnectionButtonText));
             }
         }
 
@@ -284,8 +285,8 @@ namespace BunkerVPN.ViewModels
             if (Settings.AutoSortByPing)
             {
                 // Fire-and-forget: startup does not wait for pings, and PingAllServersAsync guards
-                // itself against a second concurrent run.
-                _ = Task.Run(() => PingAllServersAsync());
+                // itself against a second concurrent run, as both start on the UI thread.
+                _ = PingAllServersAsync();
             }
 
             // SelectedServer can still be null if both the cache and the subscription came back
@@ -395,7 +396,7 @@ namespace BunkerVPN.ViewModels
                     // Автопинг после обновления серверов
                     if (Settings.AutoSortByPing)
                     {
-                        _ = Task.Run(() => PingAllServersAsync());
+                        _ = PingAllServersAsync();
                     }
                 }
             }

@@ -36,5 +36,17 @@ namespace BunkerVPN.Tests
             Assert.Equal("s3cret", proxy.GetProperty("password").GetString());
             Assert.Equal(8388, proxy.GetProperty("server_port").GetInt32());
         }
+
+        [Theory]
+        [InlineData("ss://YWVzLTI1Ni1nY206YWI-P34@ss.example:8388#SS", "password", "ab>?~")]
+        [InlineData("wireguard://aB+cD%2FeF%3D@162.159.192.1:880?publickey=pk#WARP", "private_key", "aB+cD/eF=")]
+        [InlineData("trojan://p%40ss%23@tr.example:443#TR", "password", "p@ss#")]
+        [InlineData("hy2://pw%3A1@hy.example:4433#HY", "password", "pw:1")]
+        public void Outbound_TakesTheLinkCredentialsUnescaped(string line, string field, string expected)
+        {
+            var proxy = Generate(line, new AppSettings()).GetProperty("outbounds")[0];
+
+            Assert.Equal(expected, proxy.GetProperty(field).GetString());
+        }
     }
 }

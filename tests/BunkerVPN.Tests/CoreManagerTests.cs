@@ -27,5 +27,15 @@ namespace BunkerVPN.Tests
             Assert.False(core.IsRunning);
             await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
+
+        [Fact]
+        public async Task Connect_ToALinkWithNoTunnelBuilt_FailsAndStartsNoCore()
+        {
+            var core = new CoreManager();
+            var node = new ServerNode { Name = "VM", Protocol = "VMess", Server = "vm.example", Port = 443, RawUri = "vmess://eyJhZGQiOiJ4In0=" };
+
+            Assert.False(await core.StartAsync(node, new AppSettings()));
+            Assert.False(core.IsRunning);
+        }
     }
 }
