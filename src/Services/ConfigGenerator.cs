@@ -248,9 +248,7 @@ namespace BunkerVPN.Services
                         string userInfoB64 = Uri.UnescapeDataString(raw.Substring(5, atIdx - 5));
                         try
                         {
-                            // Links often carry the URL-safe alphabet without padding
-                            string b64 = userInfoB64.Replace('-', '+').Replace('_', '/');
-                            string decodedUser = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '=')));
+                            string decodedUser = System.Text.Encoding.UTF8.GetString(SubscriptionService.FromBase64(userInfoB64));
                             int colonIdx = decodedUser.IndexOf(':');
                             if (colonIdx > 0)
                             {

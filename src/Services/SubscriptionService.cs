@@ -88,9 +88,7 @@ namespace BunkerVPN.Services
                 {
                     try
                     {
-                        // Feeds also come in the URL-safe alphabet or without padding
-                        string b64 = string.Concat(content.Where(c => !char.IsWhiteSpace(c))).TrimEnd('=').Replace('-', '+').Replace('_', '/');
-                        byte[] data = Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '='));
+                        byte[] data = FromBase64(content);
                         content = System.Text.Encoding.UTF8.GetString(data);
                     }
                     catch { }
@@ -121,6 +119,13 @@ namespace BunkerVPN.Services
                 var cached = LoadCache();
                 return cached;
             }
+        }
+
+        // Feeds and links also come in the URL-safe alphabet or without padding
+        public static byte[] FromBase64(string text)
+        {
+            string b64 = string.Concat(text.Where(c => !char.IsWhiteSpace(c))).TrimEnd('=').Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '='));
         }
 
         // Save servers to local JSON cache
