@@ -183,10 +183,8 @@ namespace BunkerVPN.ViewModels
 
         public string PingButtonText => IsPinging ? "Замер..." : "Пинг";
 
-        private string _statusText = "ОТКЛЮЧЕНО";
         /// <summary>
-        /// Connecting takes priority over connected in the text, and it is computed from the flags,
-        /// so _statusText above is not read.
+        /// Connecting takes priority over connected in the text, and it is computed from the flags.
         /// </summary>
         public string StatusText => IsConnecting ? "ПОДКЛЮЧЕНИЕ..." : (IsConnected ? "ЗАЩИЩЕНО" : "ОТКЛЮЧЕНО");
 
