@@ -99,8 +99,7 @@ namespace BunkerVPN.Services
             var options = new ParallelOptions { MaxDegreeOfParallelism = 20 };
             await Parallel.ForEachAsync(nodes, options, async (node, ct) =>
             {
-                int latency = await TestNodePingAsync(node);
-                node.PingMs = latency;
+                node.PingMs = await TestNodePingAsync(node);
                 onProgress?.Invoke();
             });
         }

@@ -116,8 +116,7 @@ namespace BunkerVPN.Services
             catch
             {
                 // Failover to local cache if subscription download fails
-                var cached = LoadCache();
-                return cached;
+                return LoadCache();
             }
         }
 
